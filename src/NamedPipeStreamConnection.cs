@@ -61,7 +61,7 @@ public class NamedPipeStreamConnection : NamedPipeStreamBase
 
         lock (localLock)
         {
-            if (_stream.IsConnected)
+            if (length > 0 && _stream.IsConnected)
                 _stream.BeginRead(buffer, 0, PacketLength, EndRead, buffer);
             else
                 Disconnected.RaiseEvent(this);
