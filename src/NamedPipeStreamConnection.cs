@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.IO.Pipes;
 
 namespace ConsoleTest;
@@ -46,7 +47,15 @@ public class NamedPipeStreamConnection : NamedPipeStreamBase
 
     private void EndRead(IAsyncResult result)
     {
-        var length = _stream.EndRead(result);
+        int length;
+        try
+        {
+            length = _stream.EndRead(result);
+        }
+        catch (IOException)
+        {
+            length = 0;
+        }
         var buffer = (byte[])result.AsyncState;
         object localLock;
 
