@@ -34,6 +34,16 @@ public class NamedPipeStreamConnection : NamedPipeStreamBase
     ~NamedPipeStreamConnection() => Dispose(false);
 
     /// <summary>
+    /// Dispose implementation: disconnects this instance when disposing.
+    /// </summary>
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+            Disconnect();
+        base.Dispose(disposing);
+    }
+
+    /// <summary>
     /// Disconnects this instance.
     /// </summary>
     public override void Disconnect()

@@ -76,10 +76,12 @@ public class NamedPipeStreamConnectionTests
     }
 
     /// <summary>
-    /// <see cref="NamedPipeStreamConnection.Disconnect" /> on a live connection closes it and raises <see cref="NamedPipeStreamConnection.Disconnected" /> once.
+    /// <see cref="NamedPipeStreamConnection.Disconnect" />, or disposing, on a live connection closes it and raises <see cref="NamedPipeStreamConnection.Disconnected" /> once.
     /// </summary>
-    [Fact]
-    public void DisconnectClosesLiveConnection()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void DisconnectClosesLiveConnection(bool dispose)
     {
         var (connection, client) = Connect();
         using var received = new ManualResetEventSlim();
@@ -87,7 +89,10 @@ public class NamedPipeStreamConnectionTests
         client.Write("hello"u8);
         Assert.True(received.Wait(5000));
 
-        connection.Disconnect();
+        if (dispose)
+            connection.Dispose();
+        else
+            connection.Disconnect();
 
         Assert.True(_disconnected.Wait(5000));
         Assert.False(connection.IsConnected);
