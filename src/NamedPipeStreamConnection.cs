@@ -62,7 +62,7 @@ public class NamedPipeStreamConnection : NamedPipeStreamBase
         {
             length = _stream.EndRead(result);
         }
-        catch (IOException)
+        catch (Exception e) when (e is IOException || e is OperationCanceledException || e is ObjectDisposedException)
         {
             length = 0;
         }
