@@ -67,7 +67,6 @@ public class NamedPipeStreamConnection : NamedPipeStreamBase
             length = 0;
         }
         var buffer = (byte[])result.AsyncState;
-        object localLock;
 
         if (length > 0)
         {
@@ -76,9 +75,7 @@ public class NamedPipeStreamConnection : NamedPipeStreamBase
             OnMessageReceived(new ContainerEventArgs<byte[]>(actual));
         }
 
-        localLock = _instanceLock;
-
-        lock (localLock)
+        lock (_instanceLock)
         {
             if (length > 0 && _stream.IsConnected)
                 _stream.BeginRead(buffer, 0, PacketLength, EndRead, buffer);
